@@ -17,7 +17,7 @@ namespace King.Tests
 
 		static JobTests()
 		{
-			Thread ServerThread = new Thread(() => new CalendarServer().Run(IPAddress.IPv6Loopback));
+			Thread ServerThread = new Thread(new CalendarServer(IPAddress.IPv6Loopback).Run);
 			ServerThread.IsBackground = true;
 			ServerThread.Start();
 		}

@@ -15,6 +15,7 @@ namespace King.Stubs
 		private const int nPort = 5208;
 		private Hashtable hashOnLine = new Hashtable();
 		private ArrayList arrQueue = new ArrayList();
+		private TcpListener tcpl;
 
 		private class QueuedMsg
 		{
@@ -25,14 +26,17 @@ namespace King.Stubs
 
 		public static void Main(string[] args)
 		{
-			new CalendarServer().Run(IPAddress.Parse(args[0]));
+			new CalendarServer(IPAddress.Parse(args[0])).Run();
 		}
 
-		public void Run(IPAddress Address)
+		public CalendarServer(IPAddress Address)
 		{
-			TcpListener tcpl = new TcpListener(Address, nPort);
+			tcpl = new TcpListener(Address, nPort);
 			tcpl.Start();
+		}
 
+		public void Run()
+		{
 			Thread DeliverThread = new Thread(new ThreadStart(Deliver));
 			DeliverThread.IsBackground = true;
 			DeliverThread.Start();
