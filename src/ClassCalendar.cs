@@ -108,7 +108,7 @@ namespace King
 				bListenerStarted = false;
 			}
 
-			if (ServerThread != null && ServerThread.IsAlive == true)
+			if (ServerThread != null && ServerThread.Join(1000) == false)
 			{
 				ServerThread.Abort();
 				ServerThread = null;
@@ -155,7 +155,7 @@ namespace King
 				TcpClient tcpc = null;
 				NetworkStream ns = null;
 
-				while (true) 
+				while (bListenerStarted) 
 				{ 
 					try
 					{
