@@ -31,12 +31,15 @@ namespace King.Example
 		private static string PrintMsgs(ClassCalendar Calendar)
 		{
 			string AsksForReply = null;
-			Console.WriteLine(Calendar.MsgDeatil.Count + " messages:");
-			foreach (ClassCalendar.MsgStruct Msg in Calendar.MsgDeatil)
+			lock (Calendar.MsgDeatil.SyncRoot)
 			{
-				Console.WriteLine("  " + Msg.MsgType + " from " + Msg.SendEmpName + " (" + Msg.SendEmpId + ") [" + Msg.MsgTag + "] " + Msg.MsgText + ", " + Msg.SendTime);
-				if (Msg.MsgType == "40")
-					AsksForReply = Msg.Msgstr;
+				Console.WriteLine(Calendar.MsgDeatil.Count + " messages:");
+				foreach (ClassCalendar.MsgStruct Msg in Calendar.MsgDeatil)
+				{
+					Console.WriteLine("  " + Msg.MsgType + " from " + Msg.SendEmpName + " (" + Msg.SendEmpId + ") [" + Msg.MsgTag + "] " + Msg.MsgText + ", " + Msg.SendTime);
+					if (Msg.MsgType == "40")
+						AsksForReply = Msg.Msgstr;
+				}
 			}
 			return AsksForReply;
 		}

@@ -19,8 +19,8 @@ namespace King
 		private string strUserId = "";
 		private string strUserComputer = "";
 		private string strServerName = "";
-		private System.Collections.ArrayList arrMsg = new System.Collections.ArrayList();
-		private System.Collections.ArrayList arrOnLine = new System.Collections.ArrayList();
+		private System.Collections.ArrayList arrMsg = System.Collections.ArrayList.Synchronized(new System.Collections.ArrayList());
+		private System.Collections.ArrayList arrOnLine = System.Collections.ArrayList.Synchronized(new System.Collections.ArrayList());
 
 		public struct MsgStruct
 		{
@@ -267,10 +267,13 @@ namespace King
 					{
 						if (retStr.Length > 0)
 						{
-							arrOnLine.Clear();
-							string[] OnlineStr = retStr[1].Split(new Char [] {',',','});
-							for (int i=0;i<OnlineStr.Length - 1;i++)
-								arrOnLine.Add(OnlineStr[i]);
+							lock (arrOnLine.SyncRoot)
+							{
+								arrOnLine.Clear();
+								string[] OnlineStr = retStr[1].Split(new Char [] {',',','});
+								for (int i=0;i<OnlineStr.Length - 1;i++)
+									arrOnLine.Add(OnlineStr[i]);
+							}
 						}
 						break;
 					}

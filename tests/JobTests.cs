@@ -56,6 +56,13 @@ namespace King.Tests
 		public void GoesOnline()
 		{
 			Assert.True(WaitFor(() => Ann.UserOnLine.Contains(AnnId)));
+
+			// The list is rebuilt every 5 seconds; under its SyncRoot it stays whole while it is read.
+			lock (Ann.UserOnLine.SyncRoot)
+			{
+				foreach (string EmpId in Ann.UserOnLine)
+					Thread.Sleep(6000);
+			}
 		}
 
 		[Fact]
