@@ -331,7 +331,7 @@ namespace King
 
 		public int SetMsgData(int nType,string MsgTag,string Msg,string InceptList,int SendType)
 		{
-			if (Msg == "" || InceptList == "")
+			if (Msg == "" || InceptList == "" || (MsgTag + Msg).Contains("|"))
 				return -1;
 
 			if ((nType == 2 || nType == 4) && 
@@ -386,7 +386,7 @@ namespace King
 
 		public int SetMsgData(string MsgTag,string Msg, string InceptList, DateTime BookingTime, int SendType)
 		{
-			if (Msg == "")
+			if (Msg == "" || (MsgTag + Msg).Contains("|"))
 				return -1;
 
 			if (SendType != 0 && SendType != 1)

@@ -68,6 +68,7 @@ namespace King.Tests
 		[Fact]
 		public void ReceivesAnInstantMessage()
 		{
+			Assert.Equal(-1, Bob.SetMsgData(2, "memo", "a|b", AnnId, 1));
 			Assert.Equal(0, Bob.SetMsgData(2, "memo", "hello", AnnId, 1));
 
 			ClassCalendar.MsgStruct Msg = WaitForOneMsg();
@@ -96,6 +97,7 @@ namespace King.Tests
 		public void ReceivesABookedMessageAtItsTime()
 		{
 			DateTime BookingTime = DateTime.Parse(DateTime.Now.AddSeconds(9).ToString());
+			Assert.Equal(-1, Bob.SetMsgData("meet|ing", "room 3", AnnId, BookingTime, 1));
 			Assert.Equal(0, Bob.SetMsgData("meeting", "room 3", AnnId, BookingTime, 1));
 
 			Assert.True(WaitFor(() => Ann.UserOnLine.Contains(AnnId)));
