@@ -173,6 +173,8 @@ namespace King
 					}
 					catch
 					{
+						if (tcpc != null)
+							tcpc.Close();
 					}
 				}
 			}
@@ -290,7 +292,7 @@ namespace King
 		{
 			string UpdId = "";
 			int ldate = System.DateTime.Now.Day;			
-			System.Random rnd= new System.Random();
+			System.Random rnd= new System.Random(Guid.NewGuid().GetHashCode());
 			string strRnd = rnd.Next(10000000).ToString();
 
 			if (strRnd.Length < 7)
@@ -322,7 +324,7 @@ namespace King
 			}
 
 			if (ldate.ToString().Length == 1)
-				UpdId = ldate.ToString() + "0" + strRnd;
+				UpdId = "0" + ldate.ToString() + strRnd;
 			else if (ldate.ToString().Length == 2)
 				UpdId = ldate.ToString() + strRnd;
 
@@ -422,7 +424,7 @@ namespace King
 
 			try
 			{
-				RecMsgStr = RecMsgStr.Replace("|1|","|2|");
+				RecMsgStr = new System.Text.RegularExpressions.Regex("\\|1\\|").Replace(RecMsgStr, "|2|", 1);
 				RecMsgStr = RecMsgStr + "|" + strUserId + "|" + strUserName;
 				return Send(RecMsgStr);
 			}
@@ -434,9 +436,10 @@ namespace King
 
 		private int Send(string Msg)
 		{	
+			TcpClient tcpc = null;
 			try
 			{
-				TcpClient tcpc = new TcpClient(strServerName, nPort);
+				tcpc = new TcpClient(strServerName, nPort);
 
 				NetworkStream ns = tcpc.GetStream();
 
@@ -450,6 +453,8 @@ namespace King
 			}
 			catch
 			{
+				if (tcpc != null)
+					tcpc.Close();
 				return -1;
 			}
 			return 0;			
