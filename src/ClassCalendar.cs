@@ -1,7 +1,6 @@
 namespace King
 {
 	using System;
-	using System.Data;
 	using System.IO;
 	using System.Net;
 	using System.Net.Sockets;
@@ -44,7 +43,7 @@ namespace King
 				SendEmpName = Inistrc;
 				SendEmpId = Inistrc;
 				InceptEmpId = new System.Collections.ArrayList();
-				SendTime = System.DateTime.Now;
+				SendTime = DateTime.Now;
 			}
 		}
 
@@ -53,7 +52,7 @@ namespace King
 			strUserName=UserName;
 			strUserId=UMID;
 			strServerName = ServerName;
-			strUserComputer = Dns.GetHostName().ToString();
+			strUserComputer = Dns.GetHostName();
 		}
 
 		public void Start()
@@ -129,7 +128,7 @@ namespace King
 			{
 				while (true)
 				{
-					System.Threading.Thread.Sleep(5000);
+					Thread.Sleep(5000);
 					MySend = "1|" + strUserComputer + "|" + strUserId + "|" + strUserName;
 					Send(MySend);
 					MySend = "";
@@ -146,7 +145,7 @@ namespace King
 		{
 			try
 			{
-				tcpl = new TcpListener(Dns.Resolve(System.Net.Dns.GetHostName()).AddressList[0], nPort);
+				tcpl = new TcpListener(Dns.Resolve(Dns.GetHostName()).AddressList[0], nPort);
 				tcpl.Start();
 
 				bListenerStarted = true;
@@ -208,7 +207,7 @@ namespace King
 						MyMsgStruct.MsgTag = retStr[3];
 						MyMsgStruct.MsgText = retStr[4];
 						MyMsgStruct.MsgId = retStr[5];
-						MyMsgStruct.SendTime = System.DateTime.Parse(retStr[6]);
+						MyMsgStruct.SendTime = DateTime.Parse(retStr[6]);
 						arrMsg.Add(MyMsgStruct);
 
 						break;
@@ -225,7 +224,7 @@ namespace King
 						MyMsgStruct.MsgTag = retStr[3];
 						MyMsgStruct.MsgText = retStr[4];
 						MyMsgStruct.MsgId = retStr[5];
-						MyMsgStruct.SendTime = System.DateTime.Parse(retStr[6]);
+						MyMsgStruct.SendTime = DateTime.Parse(retStr[6]);
 
 						arrMsg.Add(MyMsgStruct);
 
@@ -258,7 +257,7 @@ namespace King
 							MyMsgStruct.MsgTag = retStr[4];
 							MyMsgStruct.MsgText = retStr[5];
 							MyMsgStruct.MsgId = retStr[7];
-							MyMsgStruct.SendTime = System.DateTime.Parse(retStr[8]);
+							MyMsgStruct.SendTime = DateTime.Parse(retStr[8]);
 					    
 							arrMsg.Add(MyMsgStruct);
 						}
@@ -291,8 +290,8 @@ namespace King
 		private string CreateMsgId()
 		{
 			string UpdId = "";
-			int ldate = System.DateTime.Now.Day;			
-			System.Random rnd= new System.Random(Guid.NewGuid().GetHashCode());
+			int ldate = DateTime.Now.Day;			
+			Random rnd= new Random(Guid.NewGuid().GetHashCode());
 			string strRnd = rnd.Next(10000000).ToString();
 
 			if (strRnd.Length < 7)
