@@ -122,21 +122,16 @@ namespace King
 
 		private void MyReg()
 		{
-			string MySend = "";
-
 			try
 			{
 				while (true)
 				{
 					Thread.Sleep(5000);
-					MySend = "1|" + strUserComputer + "|" + strUserId + "|" + strUserName;
-					Send(MySend);
-					MySend = "";
+					Send("1|" + strUserComputer + "|" + strUserId + "|" + strUserName);
 				}
 			}
 			catch
 			{
-				MySend = "";
 			}
 			
 		}
@@ -162,9 +157,7 @@ namespace King
 						ns = tcpc.GetStream();
 						strReader = new StreamReader(ns);
 
-						string szMessage = "";
-						szMessage = strReader.ReadToEnd();
-						FormatString(szMessage);
+						FormatString(strReader.ReadToEnd());
 
 						strReader.Close();
 						ns.Close();
