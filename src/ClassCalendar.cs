@@ -157,7 +157,7 @@ namespace King
 						ns = tcpc.GetStream();
 						strReader = new StreamReader(ns);
 
-						FormatString(strReader.ReadToEnd());
+						ReceiveMsg(strReader.ReadToEnd());
 
 						strReader.Close();
 						ns.Close();
@@ -178,7 +178,7 @@ namespace King
 		#endregion
 		#region Receiving
 
-		private void FormatString(string Msg)
+		private void ReceiveMsg(string Msg)
 		{
 			try
 			{
@@ -229,11 +229,11 @@ namespace King
 						{
 							for (int i=0;i<arrMsg.Count;i++)
 							{
-								MsgStruct MsgAry = (MsgStruct)arrMsg[i];
+								MsgStruct StoredMsg = (MsgStruct)arrMsg[i];
 
-								if (MsgAry.MsgId == retStr[2])
+								if (StoredMsg.MsgId == retStr[2])
 								{
-									arrMsg.Remove(MsgAry);
+									arrMsg.Remove(StoredMsg);
 									break;
 								}
 							}
