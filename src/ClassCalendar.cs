@@ -282,8 +282,8 @@ namespace King
 
 		private string CreateMsgId()
 		{
-			string UpdId = "";
-			int ldate = DateTime.Now.Day;			
+			string MsgId = "";
+			int nDay = DateTime.Now.Day;			
 			Random rnd= new Random(Guid.NewGuid().GetHashCode());
 			string strRnd = rnd.Next(10000000).ToString();
 
@@ -315,12 +315,12 @@ namespace King
 				}
 			}
 
-			if (ldate.ToString().Length == 1)
-				UpdId = "0" + ldate.ToString() + strRnd;
-			else if (ldate.ToString().Length == 2)
-				UpdId = ldate.ToString() + strRnd;
+			if (nDay.ToString().Length == 1)
+				MsgId = "0" + nDay.ToString() + strRnd;
+			else if (nDay.ToString().Length == 2)
+				MsgId = nDay.ToString() + strRnd;
 
-			return UpdId;
+			return MsgId;
 		}
 
 		public int SetMsgData(int nType,string MsgTag,string Msg,string InceptList,int SendType)
